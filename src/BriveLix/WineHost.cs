@@ -178,10 +178,10 @@ internal static class WineHost
                 {
                     var read = await reader.ReadAsync(buffer);
                     if (read <= 0) break;
-                    // At most 4000 characters are kept, taken from the start of the stream. With
-                    // 2048-character reads, the first two reads add 2048 and 1952, and later reads
-                    // are read and dropped.
-                    if (kept.Length < 4000) kept.Append(buffer, 0, Math.Min(read, 4000 - kept.Length));
+                    // At most 4000 characters are kept, the last ones read: each read is appended and
+                    // the oldest characters past 4000 are dropped.
+                    kept.Append(buffer, 0, read);
+                    if (kept.Length > 4000) kept.Remove(0, kept.Length - 4000);
                 }
             }
             catch { }
