@@ -19,10 +19,11 @@ public sealed class StudioWindowTests
         var window = new StudioWindow(new[] { Link });
         window.Show();
 
-        await Sandbox.Until(() => window.IsClosed);
+        // The client's output reaches the log when its stream ends, which may be just after the window closes.
+        await Sandbox.Until(() => window.IsClosed && Sandbox.Log(data).Contains("wine stand-in: " + exe + " --place 1818"));
 
         Assert.Equal("Dalratra 2016", window.Title);
-        Assert.Contains("wine stand-in: " + exe + " --place 1818", Sandbox.Log(data));
+        Assert.Contains("The client exited with code 0", Sandbox.Log(data));
     }
 
     [AvaloniaFact]
