@@ -3,16 +3,12 @@ using System.IO;
 using System.Threading;
 using System.Threading.Tasks;
 using Avalonia;
-using Avalonia.Collections;
 using Avalonia.Controls;
 using Avalonia.Layout;
 using Avalonia.Media;
 using Avalonia.Media.Imaging;
-using Avalonia.Interactivity;
 using Avalonia.Platform;
-using Avalonia.Styling;
 using Avalonia.Threading;
-using BriveLix;
 
 namespace AlmeTia;
 
