@@ -37,7 +37,7 @@ sealed class StudioWindow : Window, IStudioUi
         Background = Brushes.White;
         FontFamily = new FontFamily("Inter");
 
-        var logo = new Avalonia.Controls.Image
+        var logo = new Image
         {
             Width = 200,
             Height = 80,
@@ -49,11 +49,11 @@ sealed class StudioWindow : Window, IStudioUi
         // window still opens.
         try
         {
-            using (Stream s = AssetLoader.Open(new Uri("avares://LorriLia/Assets/logo.png"), null))
+            using (Stream s = AssetLoader.Open(new Uri("avares://LorriLia/Assets/logo.png")))
                 Icon = new WindowIcon(s);
             // A second stream is opened because the first one has already been read and disposed
             // by the icon.
-            using (Stream s = AssetLoader.Open(new Uri("avares://LorriLia/Assets/logo.png"), null))
+            using (Stream s = AssetLoader.Open(new Uri("avares://LorriLia/Assets/logo.png")))
                 logo.Source = new Bitmap(s);
         }
         catch { }
@@ -114,7 +114,7 @@ sealed class StudioWindow : Window, IStudioUi
                 if (!string.IsNullOrEmpty(place)) break;
                 // ConfigureAwait(true) keeps the handler on the UI thread, where the window and
                 // session are created.
-                await System.Threading.Tasks.Task.Delay(100).ConfigureAwait(true);
+                await Task.Delay(100).ConfigureAwait(true);
             }
 
             var session = new StudioSession(this, _cancel.Token, year, place);
